@@ -68,6 +68,8 @@ public static partial class Api
     {
         private readonly string machine;
 
+        public MachineHandler(string machine) : base(new HttpClientHandler()) => this.machine = machine;
+
         protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken ct)
         {
             // Skipping when the id is empty keeps an unlinked install from sending a blank header.

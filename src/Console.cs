@@ -96,3 +96,18 @@ public sealed class BrokeredCredentials(
         [property: System.Text.Json.Serialization.JsonPropertyName("endpoint")] string Endpoint,
         [property: System.Text.Json.Serialization.JsonPropertyName("region")] string Region);
 }
+
+/// <summary>Somewhere the requests for one object come from, when the console signs them
+/// instead of this computer.</summary>
+public interface IObjectRequests
+{
+    /// <summary>Whether the body is covered by the signature.</summary>
+    bool SignsPayload { get; }
+
+    Task<HttpRequestMessage> ForAsync(string bucket, string key, HttpMethod method,
+                                      string? ifMatch = null, string? ifNoneMatch = null,
+                                      CancellationToken ct = default, long? size = null);
+
+    /// <summary>Says that a write has landed.</summary>
+    Task ConfirmAsync(string key, string change, CancellationToken ct = default);
+}

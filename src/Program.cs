@@ -578,24 +578,7 @@ class Program
                             new System.Text.Json.JsonSerializerOptions { WriteIndented = true }));
                         return 0;
                     }
-                    var cfg = Config.Load();
-                    // Null means unknown, either because there is no OIDC configuration, the
-                    // device is key-based, or the check threw. The view is left to treat that as
-                    // neither signed in nor out.
-                    bool? signedIn = null;
-                    try
-                    {
-                        if (cfg is not null && !cfg.UsesDevice && !string.IsNullOrEmpty(cfg.Authority))
-                            signedIn = new Auth(Api.Http(), new Signin(cfg.Authority, cfg.ClientId, cfg.Scopes, cfg.Wire), Secrets.Open()).HasSession();
-                    }
-                    catch { signedIn = null; }
-                    var status = Status.Load();
-                    var now = DateTimeOffset.UtcNow;
-                    bool? autoStart = OperatingSystem.IsWindows() ? Installer.AutoStartEnabled() : null;
-                    var protection = cfg is not null && !string.IsNullOrEmpty(cfg.Folder)
-                        ? FolderProtection.Current(cfg.Folder)
-                        : default;
-                    var view = TrayView.Build(cfg, status, now, signedIn, autoStart, protection, cfg?.PurgeOnSignOut ?? false);
+                    var view = TrayView.Now();
                     // "--announced" tells the balloon logic which state the caller has already
                     // shown, so the same state is not announced twice.
                     var balloon = TrayBalloon.Decide(view, Notice.Peek(), Arg("announced") ?? "");

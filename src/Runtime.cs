@@ -60,20 +60,17 @@ internal static class Runtime
             : await Signin.FetchAsync(control, cfg.Endpoint);
 
         Auth authorization = new(control, auth, Secrets.Open());
-        // Each token lambda continues only on success. A faulted or cancelled session fetch leaves
-        // the continuation cancelled instead of reading t.Result.
+        // Each token lambda awaits the session, so a renewal that fails reaches the caller as it
+        // is: a SessionExpiredException stays one instead of turning into a cancellation.
         BrokeredCredentials credentials = new(control, cfg.Endpoint, cfg.Bucket,
-            ct => authorization.CurrentAsync(ct).ContinueWith(t => t.Result.AccessToken,
-                ct, System.Threading.Tasks.TaskContinuationOptions.OnlyOnRanToCompletion, System.Threading.Tasks.TaskScheduler.Default));
+            async ct => (await authorization.CurrentAsync(ct)).AccessToken);
         // Presigned grants exist only when the sign-in mode says so. Everything downstream checks
         // grants for null to choose the path.
         BrokeredRequests? grants = auth.Mode == "presigned"
-            ? new BrokeredRequests(data, cfg.Endpoint, ct => authorization.CurrentAsync(ct).ContinueWith(t => t.Result.AccessToken,
-                  ct, System.Threading.Tasks.TaskContinuationOptions.OnlyOnRanToCompletion, System.Threading.Tasks.TaskScheduler.Default))
+            ? new BrokeredRequests(data, cfg.Endpoint, async ct => (await authorization.CurrentAsync(ct)).AccessToken)
             : null;
         return new Built(new S3(data, cfg.Wire, credentials, grants), new Feed(control, cfg.Endpoint,
-            ct => authorization.CurrentAsync(ct).ContinueWith(t => t.Result.AccessToken,
-                ct, System.Threading.Tasks.TaskContinuationOptions.OnlyOnRanToCompletion, System.Threading.Tasks.TaskScheduler.Default),
+            async ct => (await authorization.CurrentAsync(ct)).AccessToken,
             presigned: grants is not null), credentials, authorization, Presigned: grants is not null);
     }
 
@@ -152,10 +149,10 @@ internal static class Runtime
             // Device mode never shows a user name. In sign-in mode the user name is preferred,
             // then the subject.
             Status.From(cfg, r, state, error, agent, every,
-                    username: cfg.UsesDevice ? null : session?.Username ?? session?.Subject,
-                    authCategory: cfg.UsesDevice ? "device" : "signin",
-                    trackedFiles: State.Load(cfg.Bucket).Files.Count, progress: progress,
-                    quotaBytes: cfg.QuotaBytes, lastFree: ReportState.LastFree, lastVersionBytes: ReportState.LastVersionBytes).Save();
+                    who: cfg.UsesDevice ? null : session?.Username ?? session?.Subject,
+                    signInKind: cfg.UsesDevice ? "device" : "signin",
+                    tracked: State.Load(cfg.Bucket).Files.Count, progress: progress,
+                    driveQuota: cfg.QuotaBytes, driveFree: ReportState.LastFree, driveVersions: ReportState.LastVersionBytes).Save();
         }
         catch (Exception e)
         {
