@@ -166,13 +166,11 @@ public sealed class Engine(Config cfg, S3 s3, Feed feed)
 
     /// <summary>Why a file is waiting for room, and what is taking the room.</summary>
     private static string Advice(long size) =>
-        $"waiting for room: it needs {Mb(size)} and your drive has {(ReportState.LastFree < 0 ? "no known room" : Mb(ReportState.LastFree) + " free")}." +
+        $"waiting for room: it needs {Settings.Bytes(size)} and your drive has {(ReportState.LastFree < 0 ? "no known room" : Settings.Bytes(ReportState.LastFree) + " free")}." +
         (ReportState.LastVersionBytes > 0
-            ? $" {Mb(ReportState.LastVersionBytes)} of your drive is older copies of files you saved; deleting a file does not remove them."
+            ? $" {Settings.Bytes(ReportState.LastVersionBytes)} of your drive is older copies of files you saved; deleting a file does not remove them."
             : "") +
         " It uploads by itself once there is room.";
-
-    private static string Mb(long b) => $"{b / 1048576.0:0.#} MB";
 
     private static readonly string[] Reserved =
         ["CON", "PRN", "AUX", "NUL", .. Enumerable.Range(1, 9).SelectMany(n => new[] { "COM" + n, "LPT" + n })];

@@ -372,7 +372,7 @@ class Program
                 {
                     var cfg = Runtime.Need();
                     var b = await Runtime.Build(cfg);
-                    var result = await new Engine(cfg, b.S3, b.Feed).SyncAsync();
+                    var result = await new Engine(cfg, b.S3, b.Feed).SyncAsync(room: Runtime.RoomProbe(cfg, b));
                     Runtime.Report(result);
                     Runtime.Publish(cfg, b, result, "idle", null, false, 0);
                     // Exit code 2 means the pass finished but skipped files, so scripts can tell
@@ -792,7 +792,7 @@ class Program
 
             Console.WriteLine("Folder: " + cfg.Folder);
             if (OperatingSystem.IsWindows())
-                Console.WriteLine(Installer.AutoStartOnly() == 0
+                Console.WriteLine(Installer.Run(false) == 0
                     ? "Syncing now, and at every logon. The tray icon should appear shortly."
                     : "Signed in, but autostart could not be registered — run `outcrop watch`.");
             else

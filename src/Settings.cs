@@ -778,7 +778,7 @@ public static class Settings
     /// <summary>
     /// Units are binary. For example, 1536 becomes "1.5 KB" and 5368709120 becomes "5 GB".
     /// </summary>
-    private static string Bytes(long b) =>
+    internal static string Bytes(long b) =>
         b >= 1024L * 1024 * 1024 ? $"{b / (1024.0 * 1024 * 1024):0.#} GB"
       : b >= 1024L * 1024 ? $"{b / (1024.0 * 1024):0.#} MB"
       : b >= 1024 ? $"{b / 1024.0:0.#} KB"

@@ -97,33 +97,29 @@ public sealed class SyncJobTests
         File.Delete(Path.Combine(one.Folder, "a:b.txt"));
         one.Ok("sync");
         Assert.True(File.Exists(Path.Combine(two.Folder, "a:b.txt")));
-        var token = Session(one).GetProperty("AccessToken").GetString();
-        var delete = new HttpRequestMessage(HttpMethod.Post, strata.Url + "/api/outcrop/alice-drive/delete?key=a%3Ab.txt");
-        delete.Headers.Authorization = new("Bearer", token);
-        Assert.True(strata.Http.Send(delete).IsSuccessStatusCode);
-        Assert.Contains("1 removed", two.Ok("sync"));
+        File.WriteAllText(Path.Combine(two.Folder, "docs", "plan.txt"), "edited before the delete");
+        foreach (var key in new[] { "a%3Ab.txt", "docs%2Fplan.txt" })
+        {
+            var delete = new HttpRequestMessage(HttpMethod.Post, strata.Url + "/api/outcrop/alice-drive/delete?key=" + key);
+            delete.Headers.Authorization = new("Bearer", Session(one).GetProperty("AccessToken").GetString());
+            Assert.True(strata.Http.Send(delete).IsSuccessStatusCode);
+        }
+        Assert.Contains("0 down · 1 up · 1 removed", two.Ok("sync"));
         Assert.False(File.Exists(Path.Combine(two.Folder, "a:b.txt")));
+        Assert.Equal("edited before the delete", File.ReadAllText(Path.Combine(two.Folder, "docs", "plan.txt")));
     }
 
     [Theory]
-    [InlineData(false)]
-    [InlineData(true)]
-    public void AFullDriveLeavesTheFileWaiting(bool presigned)
+    [InlineData(false, "1000")]
+    // A drive of no size with nothing in it: the room cannot be told, and the console refuses the grant.
+    [InlineData(true, "0")]
+    public void AFullDriveLeavesTheFileWaiting(bool presigned, string quota)
     {
-        using var strata = presigned ? new Strata("--presigned", "--quota-bytes", "1000") : new Strata("--quota-bytes", "1000");
+        using var strata = presigned ? new Strata("--presigned", "--quota-bytes", quota) : new Strata("--quota-bytes", quota);
         using var home = new Home();
         home.Login(strata);
         var big = home.Write("big.bin", new string('x', 2000));
-        if (presigned)
-            Assert.Contains("YOUR DRIVE IS FULL — 1 file(s) are waiting for room.", home.Ok("sync"));
-        else
-        {
-            // The agent measures the room left before it sends.
-            var agent = home.Start("watch", "--interval", "5");
-            Home.Until(() => Status(home) is { } s && s.GetProperty("notes").GetArrayLength() == 1, "the waiting file");
-            home.Send("quit");
-            Assert.True(agent.WaitForExit(20_000));
-        }
+        Assert.Contains("YOUR DRIVE IS FULL — 1 file(s) are waiting for room.", home.Ok("sync"));
         Assert.Contains("NOT SYNCED", home.Ok("whereis", big));
     }
 
@@ -138,7 +134,7 @@ public sealed class SyncJobTests
 
         home.Write("a.txt", "a");
         home.Send("sync");
-        Home.Until(() => Status(home)!.Value.GetProperty("uploaded").GetInt32() == 1, "the upload");
+        Home.Until(() => Status(home)!.Value.GetProperty("tracked").GetInt32() == 1, "the upload");
         home.Send("pause");
         Home.Until(() => Status(home)!.Value.GetProperty("state").GetString() == "paused", "the pause");
         Assert.True(File.Exists(Path.Combine(home.Data, "paused")));
