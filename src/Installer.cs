@@ -21,7 +21,7 @@ public static class Installer
         UnixFileMode.GroupRead | UnixFileMode.GroupExecute |
         UnixFileMode.OtherRead | UnixFileMode.OtherExecute;
 
-    /// <summary>Where the installed file lives; the same place `shell-menu` points Explorer at.</summary>
+    /// <summary>Where the installed file lives; `shell-menu` points Explorer at it too.</summary>
     internal static string InstalledPath => OperatingSystem.IsWindows()
         ? Path.Combine(Config.Home, "Outcrop", "outcrop.exe")
         : Path.Combine(Config.Home, ".local", "bin", "outcrop");

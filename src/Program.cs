@@ -290,11 +290,7 @@ class Program
                     }
                     // The executable path is fixed to where the installer places it, not the
                     // running binary's path.
-                    var exe = Path.Combine(OperatingSystem.IsWindows()
-                        ? Path.Combine(Config.Home, "Outcrop")
-                        : Path.Combine(Config.Home, ".local", "bin"),
-                        OperatingSystem.IsWindows() ? "outcrop.exe" : "outcrop");
-                    return ShellMenu.Register(exe) ? 0 : 1;
+                    return ShellMenu.Register(Installer.InstalledPath) ? 0 : 1;
                 }
                 case "autostart":
                     return Installer.AutoStartOnly();

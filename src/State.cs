@@ -22,7 +22,6 @@ public sealed class State
     {
         var path = PathOf(bucket);
         var s = File.Exists(path) ? JsonSerializer.Deserialize<State>(File.ReadAllText(path)) ?? new() : new State();
-        s.Files = new(s.Files, StringComparer.Ordinal);
         s.bucket = bucket;
         return s;
     }
