@@ -101,9 +101,6 @@ public sealed class BrokeredCredentials(
 /// instead of this computer.</summary>
 public interface IObjectRequests
 {
-    /// <summary>Whether the body is covered by the signature.</summary>
-    bool SignsPayload { get; }
-
     Task<HttpRequestMessage> ForAsync(string bucket, string key, HttpMethod method,
                                       string? ifMatch = null, string? ifNoneMatch = null,
                                       CancellationToken ct = default, long? size = null);

@@ -71,27 +71,11 @@ public static class Installer
             AutoStartOnly();
         }
 
+        // On Windows AutoStartOnly has started the agent and the tray for a drive that is set up.
         if (Config.Load() is { IsReady: true } cfg)
         {
             if (!OperatingSystem.IsWindows())
-            {
                 Console.WriteLine("Run `outcrop watch` to keep syncing " + cfg.Folder + ".");
-                return 0;
-            }
-            if (Status.Load() is { Alive: true, Agent: true })
-                Console.WriteLine("Outcrop is already syncing " + cfg.Folder + ".");
-            else
-            {
-                Start(exe, "watch");
-                Console.WriteLine("Started syncing " + cfg.Folder + ".");
-            }
-            if (Notice.TrayIsRunning())
-                Console.WriteLine("The tray icon is already running.");
-            else
-            {
-                StartTray();
-                Console.WriteLine("Started the tray icon.");
-            }
             return 0;
         }
 
@@ -108,7 +92,10 @@ public static class Installer
         Console.ReadLine();
     }
 
-    /// <summary>Registers the agent and the tray to start at logon. 0 when that was done.</summary>
+    /// <summary>
+    /// Registers the agent and the tray to start at logon, then, for a drive that is set up,
+    /// starts whichever of them is not running yet. 0 when the registration was done.
+    /// </summary>
     public static int AutoStartOnly()
     {
         if (!OperatingSystem.IsWindows())
@@ -129,6 +116,23 @@ public static class Installer
             return 1;
         }
         Console.WriteLine("Outcrop and its tray icon will start every time you sign in to Windows.");
+        if (Config.Load() is { IsReady: true } cfg)
+        {
+            if (Status.Load() is { Alive: true, Agent: true })
+                Console.WriteLine("Outcrop is already syncing " + cfg.Folder + ".");
+            else
+            {
+                Start(exe, "watch");
+                Console.WriteLine("Started syncing " + cfg.Folder + ".");
+            }
+            if (Notice.TrayIsRunning())
+                Console.WriteLine("The tray icon is already running.");
+            else
+            {
+                StartTray();
+                Console.WriteLine("Started the tray icon.");
+            }
+        }
         return 0;
     }
 

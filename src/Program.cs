@@ -368,7 +368,7 @@ class Program
                 {
                     var cfg = Runtime.Need();
                     var b = await Runtime.Build(cfg);
-                    var result = await new Engine(cfg, b.S3, b.Feed).SyncAsync(room: Runtime.RoomProbe(cfg, b));
+                    var result = await new Engine(cfg, b.S3, b.Feed).SyncAsync();
                     Runtime.Report(result);
                     Runtime.Publish(cfg, b, result, "idle", null, false, 0);
                     // Exit code 2 means the pass finished but skipped files, so scripts can tell
@@ -745,7 +745,7 @@ class Program
 
             var folder = Arg("folder") ?? before?.Folder;
             if (string.IsNullOrWhiteSpace(folder))
-                folder = Path.Combine(Config.Home, "Outcrop");
+                folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "Outcrop");
 
             // Sign-in replaces any device keys with empty strings, so a machine switches from
             // device mode to user sign-in here.
@@ -788,7 +788,7 @@ class Program
 
             Console.WriteLine("Folder: " + cfg.Folder);
             if (OperatingSystem.IsWindows())
-                Console.WriteLine(Installer.Run(false) == 0
+                Console.WriteLine(Installer.AutoStartOnly() == 0
                     ? "Syncing now, and at every logon. The tray icon should appear shortly."
                     : "Signed in, but autostart could not be registered — run `outcrop watch`.");
             else

@@ -4,6 +4,7 @@
 //   B/oidc            a plain OpenID Connect provider (PKCE code flow, device flow, refresh, revoke)
 //   B/api/outcrop     the console's API for Outcrop (drive, credentials, presign, change feed, ...)
 //   B/devices         enrolment of a computer nobody signs in at
+//   B/drive, B/b/...  the pages of the drive and of one file, which Outcrop opens in a browser
 //   B/s3              an S3-compatible, versioned object store (SigV4 or presigned grants)
 //
 //   dotnet run --project stubs/Strata -- --urls http://127.0.0.1:5080 [--user alice] [--bucket NAME]
@@ -405,6 +406,24 @@ app.MapPost("/devices", (HttpContext c) =>
         $"outcrop setup --code {code}\n" +
         $"Or by hand: outcrop setup --endpoint {b} --wire {b}/s3 --bucket {o.Bucket} --token {token} " +
         $"--access-key {ak} --secret-key {secret} --region {o.Region} --folder <path>\n", "text/plain");
+});
+
+// --- the console's pages that Outcrop opens (`show`, the settings page's Strata button) ---
+
+app.MapGet("/drive", () =>
+{
+    long used;
+    lock (w.Gate) used = w.Usage().Used;
+    return Html($"<p>Your drive {WebUtility.HtmlEncode(o.Bucket)}: {used} of {o.QuotaBytes} bytes used.</p>");
+});
+
+app.MapGet("/b/{bucket}/object", (string bucket, string key) =>
+{
+    Ver? v;
+    lock (w.Gate) v = bucket == o.Bucket ? w.Current(key) : null;
+    return v is null
+        ? Html($"<p>{WebUtility.HtmlEncode(bucket)} holds no file {WebUtility.HtmlEncode(key)}.</p>", 404)
+        : Html($"<p>{WebUtility.HtmlEncode(key)} in {WebUtility.HtmlEncode(bucket)}: {v.Data!.Length} bytes, last changed {v.At:u}.</p>");
 });
 
 Store.Map(app, w, o);

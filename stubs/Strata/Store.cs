@@ -147,6 +147,10 @@ public static class Store
                 return Xml(412, "PreconditionFailed", "the object already exists (If-None-Match)");
             if (im.Length > 0 && (cur is null || im != "*" && im.Trim('"') != cur.Etag))
                 return Xml(412, "PreconditionFailed", "the current object does not match If-Match");
+            // Every stored version counts, as the drive's usedBytes does.
+            var used = w.Usage().Used;
+            if (used + body.Length > o.QuotaBytes)
+                return Xml(403, "QuotaExceeded", $"the drive holds {used} of {o.QuotaBytes} bytes and {key} needs {body.Length} more");
             c.Response.Headers.ETag = $"\"{w.Put(key, body)}\"";
             return Results.Ok();
         }

@@ -110,16 +110,21 @@ public sealed class SyncJobTests
     }
 
     [Theory]
-    [InlineData(false, "1000")]
-    // A drive of no size with nothing in it: the room cannot be told, and the console refuses the grant.
-    [InlineData(true, "0")]
-    public void AFullDriveLeavesTheFileWaiting(bool presigned, string quota)
+    [InlineData(false)]
+    [InlineData(true)]
+    public void AnUploadPastTheQuotaIsRefused(bool presigned)
     {
-        using var strata = presigned ? new Strata("--presigned", "--quota-bytes", quota) : new Strata("--quota-bytes", quota);
+        using var strata = presigned ? new Strata("--presigned", "--quota-bytes", "3000") : new Strata("--quota-bytes", "3000");
         using var home = new Home();
         home.Login(strata);
-        var big = home.Write("big.bin", new string('x', 2000));
-        Assert.Contains("YOUR DRIVE IS FULL — 1 file(s) are waiting for room.", home.Ok("sync"));
+        home.Write("small.txt", "fits");
+        var big = home.Write("big.bin", new string('x', 4000));
+        var (code, output, _) = home.Run("sync");
+        Assert.Contains("0 down · 1 up", output);
+        // The store refuses the file; in presigned mode the console refuses its grant first.
+        Assert.Equal(presigned ? 0 : 2, code);
+        Assert.Contains(presigned ? "YOUR DRIVE IS FULL — 1 file(s) are waiting for room."
+            : "big.bin — the drive refused the upload of big.bin (403)", output);
         Assert.Contains("NOT SYNCED", home.Ok("whereis", big));
     }
 
