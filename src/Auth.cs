@@ -241,9 +241,14 @@ public sealed class Auth
             if (poll.IsSuccessStatusCode) return Store(pollBody);
 
             // RFC 8628 errors that mean "keep waiting" rather than "stop".
+            // A body that is not JSON, such as a gateway's error page, is reported by its status.
             string? error = null;
-            using (var pd = JsonDocument.Parse(pollBody))
+            try
+            {
+                using var pd = JsonDocument.Parse(pollBody);
                 error = pd.RootElement.TryGetProperty("error", out var er) ? er.GetString() : null;
+            }
+            catch (JsonException) { error = $"HTTP {(int)poll.StatusCode}"; }
 
             // slow_down adds 5 seconds to the interval for good, as device polling requires. A
             // 5-second interval becomes 10, then 15.

@@ -49,7 +49,7 @@ public sealed class BrokeredRequests : IObjectRequests
         // Ask the service to authorise this exact verb on this exact key, with the guard a
         // conditional write needs. <c>size</c> is only sent for a write, so a file that would fill
         // the outcrop is refused here.
-        HttpRequestMessage ask = new(HttpMethod.Post, _endpoint.TrimEnd('/') + "/api/outcrop/presign")
+        using HttpRequestMessage ask = new(HttpMethod.Post, _endpoint.TrimEnd('/') + "/api/outcrop/presign")
         {
             Content = JsonContent.Create(new PresignAsk(key, method.Method, ifMatch, ifNoneMatch,
                                                        method == HttpMethod.Put ? size : null))
@@ -58,7 +58,7 @@ public sealed class BrokeredRequests : IObjectRequests
         // refresh.
         ask.Headers.Authorization = new AuthenticationHeaderValue("Bearer", await _token(ct));
 
-        HttpResponseMessage resp = await _http.SendAsync(ask, ct);
+        using HttpResponseMessage resp = await _http.SendAsync(ask, ct);
         // 507 is checked before the general failure test so a full outcrop gets its own message
         // instead of the generic refusal. Any field the body lacks prints as "?".
         if (resp.StatusCode == HttpStatusCode.InsufficientStorage)

@@ -242,13 +242,16 @@ public sealed record Config
         Directory.CreateDirectory(Dir);
 
         var contents = JsonSerializer.Serialize(this, Json);
-        // The whole file is overwritten in one call; there is no temporary file, so a crash
-        // mid-write can leave it truncated.
-        File.WriteAllText(Path_, contents);
+        // The whole file is overwritten in place; there is no temporary file, so a crash
+        // mid-write can leave it truncated. The file holds the secret key and device token, so on
+        // Unix a new file is created owner read/write only.
+        using (var file = new FileStream(Path_, new FileStreamOptions { Mode = FileMode.Create, Access = FileAccess.Write,
+                   UnixCreateMode = OperatingSystem.IsWindows() ? null : UnixFileMode.UserRead | UnixFileMode.UserWrite }))
+        using (var writer = new StreamWriter(file))
+            writer.Write(contents);
         if (!OperatingSystem.IsWindows())
         {
-            // The file holds the secret key and device token, so it is narrowed to owner
-            // read/write after writing; between the write and this call it has the default mode.
+            // A file written before keeps its mode when overwritten, so it is narrowed here too.
             File.SetUnixFileMode(Path_, UnixFileMode.UserRead | UnixFileMode.UserWrite);
         }
     }

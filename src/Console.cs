@@ -60,11 +60,11 @@ public sealed class BrokeredCredentials(
             // Someone else may have refreshed while this one waited.
             if (held?.Expires is { } still && DateTimeOffset.UtcNow < still.AddMinutes(-5)) return held;
             string? token = await accessToken(ct);
-            var request = new HttpRequestMessage(HttpMethod.Post,
+            using var request = new HttpRequestMessage(HttpMethod.Post,
                 console.TrimEnd('/') + "/api/outcrop/" + Uri.EscapeDataString(bucket) + "/credentials");
             request.Headers.TryAddWithoutValidation("Authorization", "Bearer " + token);
             request.Headers.TryAddWithoutValidation("User-Agent", "Outcrop/" + BuildInfo.Version);
-            HttpResponseMessage response = await http.SendAsync(request, ct);
+            using HttpResponseMessage response = await http.SendAsync(request, ct);
             string text = await response.Content.ReadAsStringAsync(ct);
             // A 404 is reported as a membership problem before the body is examined, so it never
             // reaches the unlinked or generic error paths.

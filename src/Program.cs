@@ -115,12 +115,18 @@ class Program
                         return 1;
                     }
                     string fRoot = Path.GetFullPath(cfg.Folder), fSrc = Path.GetFullPath(source);
-                    // A source already under the drive folder is not copied, which also keeps a
-                    // folder from being copied into itself recursively.
-                    if (PathInside(fRoot, fSrc))
+                    // A source already under the drive folder, or the folder itself, is not copied,
+                    // which also keeps a folder from being copied into itself recursively.
+                    if (PathInside(fRoot, fSrc) || Path.GetRelativePath(fRoot, fSrc) == ".")
                     {
                         Announce(Path.GetFileName(fSrc) + "\n\nThis is already in your drive.", NoticeKind.Info);
                         return 0;
+                    }
+                    // Nor is a folder that holds the drive folder, which would be copied into itself.
+                    if (PathInside(fSrc, fRoot))
+                    {
+                        Announce(Path.GetFileName(fSrc) + "\n\nThis holds your drive folder, so it cannot be added to it.", NoticeKind.Warning);
+                        return 1;
                     }
                     try
                     {
@@ -765,6 +771,9 @@ class Program
                 AccessKey = "",
                 SecretKey = "",
                 MachineId = before?.MachineId is { Length: > 0 } m ? m : Config.NewMachineId(),
+                PurgeOnSignOut = before?.PurgeOnSignOut ?? false,   // choices made on this computer stay
+                FolderProtected = before?.FolderProtected ?? false,
+                AutoUpdate = before?.AutoUpdate ?? true,
                 SignedOutReason = "",                        // signing in again clears the reason
             };
 

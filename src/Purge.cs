@@ -47,10 +47,9 @@ public static class Purge
                 if (info.Length != known.Size || info.LastWriteTimeUtc.Ticks != known.LocalMTimeUtcTicks)
                 { kept++; keptPaths.Add(rel); continue; }
 
-                // Counted before the delete. A failing delete therefore leaves these bytes in
-                // BytesFreed while the file is counted as kept.
-                freed += info.Length;
+                // Counted after the delete, so a file that could not be deleted frees nothing.
                 System.IO.File.Delete(file);
+                freed += info.Length;
                 deleted++;
             }
             catch { kept++; keptPaths.Add(rel); }

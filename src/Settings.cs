@@ -64,7 +64,8 @@ public static class Settings
             while (!link.IsCancellationRequested)
             {
                 // The delay is deliberately not cancellable. Outside cancellation only ends the
-                // loop on the next tick, and the outer finally closes the listener.
+                // loop on the next tick; the main loop's wait ends with it at once and closes the
+                // listener.
                 await Task.Delay(TimeSpan.FromSeconds(15), CancellationToken.None);
                 if (DateTimeOffset.UtcNow - last > Idle)
                 {
@@ -77,7 +78,7 @@ public static class Settings
         while (!link.IsCancellationRequested)
         {
             HttpListenerContext ctx;
-            try { ctx = await listener.GetContextAsync(); }
+            try { ctx = await listener.GetContextAsync().WaitAsync(link.Token); }
             catch { break; }
 
             // Any request counts as activity, including refused ones, so probing for the token
@@ -663,6 +664,9 @@ public static class Settings
                 {{localSection}}
                 """);
         }
+        // Nothing was asked of Strata (a device login), so there is nothing to warn of.
+        else if (m.Account is null && m.AccountError is null)
+            accountSection = "";
         else if (m.Account is null)
             accountSection = $"""
                 <section class="warn">

@@ -54,9 +54,14 @@ public sealed class BuildJobTests : IDisposable
         Assert.NotEmpty(Directory.GetFiles(Path.Combine(home.Data, "commands"), "*.cmd"));
 
         Assert.Contains("already in your drive", home.Ok("add", Path.Combine(home.Folder, "note.txt")));
+        Assert.Contains("already in your drive", home.Ok("add", home.Folder));
         var (code, output, _) = home.Run("add", Path.Combine(outside, "missing.txt"));
         Assert.Equal(1, code);
         Assert.Contains("No file or folder was given", output);
+        (code, output, _) = home.Run("add", home.Dir);
+        Assert.Equal(1, code);
+        Assert.Contains("holds your drive folder", output);
+        Assert.False(Directory.Exists(Path.Combine(home.Folder, "Drive")));
     }
 
     [Fact]

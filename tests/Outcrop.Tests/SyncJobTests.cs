@@ -59,6 +59,8 @@ public sealed class SyncJobTests
         Assert.False(File.Exists(file));
         Assert.Contains("NOT SIGNED IN", home.Ok("status"));
         Assert.Contains("was not signed in", home.Ok("logout"));
+        home.Login(strata);
+        Assert.Contains("\"PurgeOnSignOut\": true", File.ReadAllText(Path.Combine(home.Data, "config.json")));
     }
 
     [Theory]
@@ -190,6 +192,10 @@ public sealed class SyncJobTests
         var page = browser.GetStringAsync(url).Result;
         Assert.Contains("plan.txt", page);
         Assert.Contains("this computer", page);
+        using var device = new Home();
+        device.Setup(strata);
+        var deviceUrl = device.Start("settings", "--no-open").StandardOutput.ReadLine()!.Split(": ")[1];
+        Assert.DoesNotContain("could not be reached", browser.GetStringAsync(deviceUrl).Result);
         Assert.Contains("Opened your Outcrop folder.", Press("folder"));
         Assert.Contains("Opened Strata in your browser.", Press("console"));
         Assert.Contains("Only your account can open this folder", Press("protect", ("on", "1")));
