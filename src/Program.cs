@@ -80,20 +80,20 @@ class Program
                     // user opted in.
                     if (cfg is not null && cfg.PurgeOnSignOut)
                     {
-                        var q = Purge.Run(cfg);
-                        Console.WriteLine(q.Say);
-                        foreach (var k in q.KeptPaths.Take(10)) Console.WriteLine("  kept  " + k);
+                        var purged = Purge.Run(cfg);
+                        Console.WriteLine(purged.Say);
+                        foreach (var k in purged.KeptPaths.Take(10)) Console.WriteLine("  kept  " + k);
                         // Only the first 10 kept paths are listed, followed by a count of the
                         // rest, so 25 kept files print 10 lines plus "and 15 more".
-                        if (q.KeptPaths.Count > 10)
-                            Console.WriteLine($"  ... and {q.KeptPaths.Count - 10} more");
+                        if (purged.KeptPaths.Count > 10)
+                            Console.WriteLine($"  ... and {purged.KeptPaths.Count - 10} more");
                     }
                     return 0;
                 }
                 case "install":
                 {
-                    var now = Installer.Run(!argv.Contains("--no-login"));
-                    return now == SignInNeeded ? await LoginThenPause() : now;
+                    var done = Installer.Run(!argv.Contains("--no-login"));
+                    return done == SignInNeeded ? await LoginThenPause() : done;
                 }
                 case "version" or "--version" or "-v":
                     Console.WriteLine(BuildInfo.Version);
@@ -265,9 +265,9 @@ class Program
                 case "purge":
                 {
                     // Always available, whether or not you have signed out.
-                    var q = Purge.Run(Runtime.Need());
-                    Console.WriteLine(q.Say);
-                    foreach (var k in q.KeptPaths.Take(20)) Console.WriteLine("  kept  " + k);
+                    var purged = Purge.Run(Runtime.Need());
+                    Console.WriteLine(purged.Say);
+                    foreach (var k in purged.KeptPaths.Take(20)) Console.WriteLine("  kept  " + k);
                     return 0;
                 }
                 case "protect":
@@ -321,12 +321,12 @@ class Program
                         {
                             throw new OutcropException("that setup code is not readable — copy the whole line from the Devices page, including the part after --code");
                         }
-                        var folder0 = Arg("folder") ?? decoded.Folder;
-                        if (string.IsNullOrWhiteSpace(folder0))
-                            folder0 = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "Outcrop");
+                        var folder = Arg("folder") ?? decoded.Folder;
+                        if (string.IsNullOrWhiteSpace(folder))
+                            folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "Outcrop");
                         // A folder given on the command line overrides the one inside the code.
                         // With neither, it defaults to "Outcrop" in the user profile.
-                        decoded = decoded with { Folder = Path.GetFullPath(folder0) };
+                        decoded = decoded with { Folder = Path.GetFullPath(folder) };
                         Directory.CreateDirectory(decoded.Folder);
                         decoded.Save();
                         var built = await Runtime.Build(decoded);

@@ -55,23 +55,23 @@ internal static class Runtime
 
         // A configured authority is used as is. Otherwise the sign-in settings are fetched from
         // the endpoint.
-        Signin auth = cfg.Authority.Length > 0
+        Signin signin = cfg.Authority.Length > 0
             ? new Signin(cfg.Authority, cfg.ClientId, cfg.Scopes, cfg.Wire) { Mode = cfg.Mode }
             : await Signin.FetchAsync(control, cfg.Endpoint);
 
-        Auth authorization = new(control, auth, Secrets.Open());
+        Auth auth = new(control, signin, Secrets.Open());
         // Each token lambda awaits the session, so a renewal that fails reaches the caller as it
         // is: a SessionExpiredException stays one instead of turning into a cancellation.
         BrokeredCredentials credentials = new(control, cfg.Endpoint, cfg.Bucket,
-            async ct => (await authorization.CurrentAsync(ct)).AccessToken);
+            async ct => (await auth.CurrentAsync(ct)).AccessToken);
         // Presigned grants exist only when the sign-in mode says so. Everything downstream checks
         // grants for null to choose the path.
-        BrokeredRequests? grants = auth.Mode == "presigned"
-            ? new BrokeredRequests(data, cfg.Endpoint, async ct => (await authorization.CurrentAsync(ct)).AccessToken)
+        BrokeredRequests? grants = signin.Mode == "presigned"
+            ? new BrokeredRequests(data, cfg.Endpoint, async ct => (await auth.CurrentAsync(ct)).AccessToken)
             : null;
         return new Built(new S3(data, cfg.Wire, credentials, grants), new Feed(control, cfg.Endpoint,
-            async ct => (await authorization.CurrentAsync(ct)).AccessToken,
-            presigned: grants is not null), credentials, authorization, Presigned: grants is not null);
+            async ct => (await auth.CurrentAsync(ct)).AccessToken,
+            presigned: grants is not null), credentials, auth, Presigned: grants is not null);
     }
 
     /// <summary>

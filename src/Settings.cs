@@ -275,7 +275,7 @@ public static class Settings
         [property: JsonPropertyName("requireSignin")] bool RequireSignin,
         [property: JsonPropertyName("note")] string? Note);
 
-    private static readonly JsonSerializerOptions J = new() { PropertyNameCaseInsensitive = true };
+    private static readonly JsonSerializerOptions Json = new() { PropertyNameCaseInsensitive = true };
 
     public static async Task<Model> ModelAsync(CancellationToken ct = default)
     {
@@ -367,9 +367,9 @@ public static class Settings
         // A null JSON body becomes an empty list. The page then says "No computers recorded yet",
         // which is only right when the request succeeded.
         var machines = await http.GetFromJsonAsync<List<MachineRow>>(
-            root + "/api/outcrop/machines", J, ct) ?? [];
+            root + "/api/outcrop/machines", Json, ct) ?? [];
         var shares = await http.GetFromJsonAsync<List<ShareRow>>(
-            root + "/api/outcrop/shares", J, ct) ?? [];
+            root + "/api/outcrop/shares", Json, ct) ?? [];
 
         // If the drive request fails, the configured quota stays, used and versions read as 0, and
         // complete stays false. The page then calls the figures a floor.
@@ -687,7 +687,7 @@ public static class Settings
                              : Math.Min(100, a.VersionBytes * 100.0 / a.QuotaBytes);
             // The free figure is clamped at 0, so an over-quota drive shows "0 bytes free" and
             // never a negative number.
-            var live = Math.Max(0,
+            var free = Math.Max(0,
                 a.QuotaBytes - a.UsedBytes);
 
             var machines = a.Machines.Count == 0
@@ -745,7 +745,7 @@ public static class Settings
                         : "")}}
                   </div>
                   <p class="fine">{{Bytes(a.UsedBytes)}} used of {{Bytes(a.QuotaBytes)}} —
-                     {{Bytes(live)}} free.
+                     {{Bytes(free)}} free.
                      {{(a.VersionBytes > 1_048_576 && a.VersionBytes * 20 > a.QuotaBytes
                         ? "<br><span class=\"dot\"></span>" + Bytes(a.VersionBytes) +
                           " of it is\n<strong>older copies</strong> of files you have already saved. Every\n" +

@@ -66,7 +66,7 @@ public static class TrayIcons
         }
 
         // 40-byte BITMAPINFOHEADER, bottom-up, with an empty AND mask.
-        var w = new byte[64];  // AND mask — all transparent, alpha carries the shape
+        var mask = new byte[64];  // AND mask — all transparent, alpha carries the shape
         var header = new byte[40];
         void I32(int o, int v) => BitConverter.GetBytes(v).CopyTo(header, o);
         void I16(int o, short v) => BitConverter.GetBytes(v).CopyTo(header, o);
@@ -76,12 +76,12 @@ public static class TrayIcons
         I16(12, 1); I16(14, 32);
         // Image size = 1024 pixel bytes + 64 mask bytes = 1088. The mask is 16 rows of 4 bytes,
         // since each 16-bit row is padded to 32 bits.
-        I32(16, 0); I32(20, grid.Length + w.Length);
+        I32(16, 0); I32(20, grid.Length + mask.Length);
         // The layout is header, then pixels, then mask, giving 40 + 1024 + 64 = 1128 bytes.
-        byte[] dib = new byte[header.Length + grid.Length + w.Length];
+        byte[] dib = new byte[header.Length + grid.Length + mask.Length];
         header.CopyTo(dib, 0);
         grid.CopyTo(dib, header.Length);
-        w.CopyTo(dib, header.Length + grid.Length);
+        mask.CopyTo(dib, header.Length + grid.Length);
         return dib;
     }
 }
