@@ -78,9 +78,8 @@ public sealed class Auth
                 $"its discovery document ({(int)response.StatusCode})");
 
         var body = await response.Content.ReadAsStringAsync(ct);
-        var d = JsonSerializer.Deserialize<Disco>(body, Json)
+        return disco = JsonSerializer.Deserialize<Disco>(body, Json)
                 ?? throw new OutcropException("the discovery document could not be read");
-        return disco = d;
     }
 
     // --- the authorization code flow with PKCE ------------------------

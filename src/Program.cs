@@ -499,7 +499,7 @@ class Program
                                 // Each cleanup step is separately guarded so that a failure to
                                 // delete the session cannot stop the reason from being recorded,
                                 // and neither can stop the break.
-                                try { Secrets.Open().Delete("session"); } catch { }
+                                try { Secrets.Open().Delete(Auth.SessionKey); } catch { }
                                 // The config is reloaded rather than reusing cfg, so only the
                                 // signed-out fields change on top of whatever is on disk now.
                                 try { var c2 = Config.Load(); if (c2 is not null) (c2 with { SignedOutReason = e.Message, SignedOutKind = "expired" }).Save(); } catch { }
@@ -510,7 +510,7 @@ class Program
                                 // Retrying will never work.
                                 Console.Error.WriteLine("outcrop: " + e.Message);
                                 Runtime.Publish(cfg, b, last, "error", e.Message, true, every);
-                                try { Secrets.Open().Delete("session"); } catch { }
+                                try { Secrets.Open().Delete(Auth.SessionKey); } catch { }
                                 try { var c2 = Config.Load(); if (c2 is not null) (c2 with { SignedOutReason = e.Message, SignedOutKind = "unlinked" }).Save(); } catch { }
                                 break;
                             }
@@ -686,7 +686,7 @@ class Program
             // session and record why.  Checked first because UnlinkedException is
             // an OutcropException.
             Console.Error.WriteLine("outcrop: " + e.Message);
-            try { Secrets.Open().Delete("session"); } catch { }
+            try { Secrets.Open().Delete(Auth.SessionKey); } catch { }
             try { var c2 = Config.Load(); if (c2 is not null) (c2 with { SignedOutReason = e.Message, SignedOutKind = "unlinked" }).Save(); } catch { }
             OnFailure(e, expected: true);
             return 1;

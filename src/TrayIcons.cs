@@ -72,7 +72,7 @@ public static class TrayIcons
         void I16(int o, short v) => BitConverter.GetBytes(v).CopyTo(header, o);
         // Height is Size*2 = 32 because the header covers the colour grid plus the mask.
         // Compression is 0, meaning uncomplicated RGB.
-        I32(0, 40); I32(4, Size); I32(8, Size * 2);  // height is doubled for the AND mask
+        I32(0, header.Length); I32(4, Size); I32(8, Size * 2);  // height is doubled for the AND mask
         I16(12, 1); I16(14, 32);
         // Image size = 1024 pixel bytes + 64 mask bytes = 1088. The mask is 16 rows of 4 bytes,
         // since each 16-bit row is padded to 32 bits.
