@@ -6,7 +6,7 @@ namespace Outcrop;
 /// <summary>
 /// Reaches Strata's hosted API.
 /// </summary>
-public static partial class Api
+public static class Api
 {
     /// <summary>The header the worker reads the machine id from (<c>X-Outcrop-Machine</c>).</summary>
     public const string MachineHeader = "X-Outcrop-Machine";
@@ -64,7 +64,7 @@ public static partial class Api
 
     /// <summary>Stamps <see cref="MachineHeader"/> on every outgoing request that lacks it, so the
     /// worker can recognise this install.</summary>
-    private sealed partial class MachineHandler : DelegatingHandler
+    private sealed class MachineHandler : DelegatingHandler
     {
         private readonly string machine;
 

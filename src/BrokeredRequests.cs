@@ -6,6 +6,7 @@ using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Net.Http.Json;
 using System.Text.Json;
+using System.Text.Json.Serialization;
 using System.Threading;
 using System.Threading.Tasks;
 
@@ -136,25 +137,25 @@ public sealed class BrokeredRequests : IObjectRequests
 
     // The exact body the sync service deserialises.
     private sealed record PresignAsk(
-        [property: System.Text.Json.Serialization.JsonPropertyName("path")] string Path,
-        [property: System.Text.Json.Serialization.JsonPropertyName("method")] string Method,
-        [property: System.Text.Json.Serialization.JsonPropertyName("ifMatch")] string? IfMatch,
-        [property: System.Text.Json.Serialization.JsonPropertyName("ifNoneMatch")] string? IfNoneMatch,
-        [property: System.Text.Json.Serialization.JsonPropertyName("size")] long? Size = null);
+        [property: JsonPropertyName("path")] string Path,
+        [property: JsonPropertyName("method")] string Method,
+        [property: JsonPropertyName("ifMatch")] string? IfMatch,
+        [property: JsonPropertyName("ifNoneMatch")] string? IfNoneMatch,
+        [property: JsonPropertyName("size")] long? Size = null);
 
     private sealed record Committed(
-        [property: System.Text.Json.Serialization.JsonPropertyName("path")] string Path,
-        [property: System.Text.Json.Serialization.JsonPropertyName("change")] string Change);
+        [property: JsonPropertyName("path")] string Path,
+        [property: JsonPropertyName("change")] string Change);
 
     private sealed record Full(
-        [property: System.Text.Json.Serialization.JsonPropertyName("usedBytes")] long? UsedBytes,
-        [property: System.Text.Json.Serialization.JsonPropertyName("quotaBytes")] long? QuotaBytes,
-        [property: System.Text.Json.Serialization.JsonPropertyName("neededBytes")] long? NeededBytes);
+        [property: JsonPropertyName("usedBytes")] long? UsedBytes,
+        [property: JsonPropertyName("quotaBytes")] long? QuotaBytes,
+        [property: JsonPropertyName("neededBytes")] long? NeededBytes);
 
     /// <summary>A grant is a presigned URL, how many seconds it stays valid, and the
     /// headers that must be sent with it.</summary>
     private sealed record PresignGrant(
-        [property: System.Text.Json.Serialization.JsonPropertyName("url")] string Url,
-        [property: System.Text.Json.Serialization.JsonPropertyName("expiresInSeconds")] int ExpiresInSeconds,
-        [property: System.Text.Json.Serialization.JsonPropertyName("mustSend")] Dictionary<string, string>? MustSend);
+        [property: JsonPropertyName("url")] string Url,
+        [property: JsonPropertyName("expiresInSeconds")] int ExpiresInSeconds,
+        [property: JsonPropertyName("mustSend")] Dictionary<string, string>? MustSend);
 }

@@ -201,7 +201,7 @@ public sealed record Config
     {
         try
         {
-            var name = System.Environment.MachineName;
+            var name = Environment.MachineName;
             // An empty or whitespace host name falls back to the same label as a failure to read
             // it.
             return string.IsNullOrWhiteSpace(name) ? "this computer" : name;

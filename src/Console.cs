@@ -2,6 +2,7 @@ using System.Net;
 using System.Net.Http.Headers;
 using System.Security.Cryptography;
 using System.Text.Json;
+using System.Text.Json.Serialization;
 
 namespace Outcrop;
 
@@ -10,12 +11,12 @@ namespace Outcrop;
 /// is serialized.
 /// </summary>
 public sealed record StatusProgress(
-    [property: System.Text.Json.Serialization.JsonPropertyName("file")] string File,
-    [property: System.Text.Json.Serialization.JsonPropertyName("direction")] string Direction,
-    [property: System.Text.Json.Serialization.JsonPropertyName("done")] int Done,
-    [property: System.Text.Json.Serialization.JsonPropertyName("total")] int Total,
-    [property: System.Text.Json.Serialization.JsonPropertyName("bytesDone")] long BytesDone,
-    [property: System.Text.Json.Serialization.JsonPropertyName("bytesTotal")] long BytesTotal);
+    [property: JsonPropertyName("file")] string File,
+    [property: JsonPropertyName("direction")] string Direction,
+    [property: JsonPropertyName("done")] int Done,
+    [property: JsonPropertyName("total")] int Total,
+    [property: JsonPropertyName("bytesDone")] long BytesDone,
+    [property: JsonPropertyName("bytesTotal")] long BytesTotal);
 
 /// <summary>Expiry is unknown (null) for keys that carry no expiration, such as stored device keys.</summary>
 public sealed record S3Creds(
@@ -88,13 +89,13 @@ public sealed class BrokeredCredentials(
     }
 
     private sealed record Response(
-        [property: System.Text.Json.Serialization.JsonPropertyName("accessKeyId")] string AccessKeyId,
-        [property: System.Text.Json.Serialization.JsonPropertyName("secretAccessKey")] string SecretAccessKey,
-        [property: System.Text.Json.Serialization.JsonPropertyName("sessionToken")] string SessionToken,
-        [property: System.Text.Json.Serialization.JsonPropertyName("expiration")] DateTimeOffset Expiration,
-        [property: System.Text.Json.Serialization.JsonPropertyName("bucket")] string Bucket,
-        [property: System.Text.Json.Serialization.JsonPropertyName("endpoint")] string Endpoint,
-        [property: System.Text.Json.Serialization.JsonPropertyName("region")] string Region);
+        [property: JsonPropertyName("accessKeyId")] string AccessKeyId,
+        [property: JsonPropertyName("secretAccessKey")] string SecretAccessKey,
+        [property: JsonPropertyName("sessionToken")] string SessionToken,
+        [property: JsonPropertyName("expiration")] DateTimeOffset Expiration,
+        [property: JsonPropertyName("bucket")] string Bucket,
+        [property: JsonPropertyName("endpoint")] string Endpoint,
+        [property: JsonPropertyName("region")] string Region);
 }
 
 /// <summary>Somewhere the requests for one object come from, when the console signs them

@@ -310,7 +310,7 @@ class Program
                         Config? decoded;
                         try
                         {
-                            decoded = System.Text.Json.JsonSerializer.Deserialize<Config>(
+                            decoded = JsonSerializer.Deserialize<Config>(
                                 System.Text.Encoding.UTF8.GetString(Convert.FromBase64String(code.Trim())));
                             // JSON "null" decodes to null without throwing, so it is rejected
                             // here. Malformed JSON throws JsonException, which is not a
@@ -446,8 +446,8 @@ class Program
                             Updater.Restart(at);
                             return true;
                         }
-                        catch (Exception e) when (e is System.Net.Http.HttpRequestException or System.IO.IOException or System.IO.InvalidDataException
-                            or TaskCanceledException or UnauthorizedAccessException or System.Text.Json.JsonException)
+                        catch (Exception e) when (e is HttpRequestException or IOException or InvalidDataException
+                            or TaskCanceledException or UnauthorizedAccessException or JsonException)
                         {
                             // The agent must never be taken down by this: say so, and
                             // carry on syncing.
@@ -562,7 +562,7 @@ class Program
                     // throws.
                     if (argv.Contains("--self-check"))
                     {
-                        Console.WriteLine(System.Text.Json.JsonSerializer.Serialize(
+                        Console.WriteLine(JsonSerializer.Serialize(
                             new[] { "ok", "syncing", "full", "attention", "paused", "stopped", "signed-out" }.Select(state =>
                             {
                                 var (r, g, bl) = TrayIcons.ColourFor(state);
@@ -577,16 +577,16 @@ class Program
                                     bits = BitConverter.ToInt16(image, 14),
                                 };
                             }),
-                            new System.Text.Json.JsonSerializerOptions { WriteIndented = true }));
+                            new JsonSerializerOptions { WriteIndented = true }));
                         return 0;
                     }
                     var view = TrayView.Now();
                     // "--announced" tells the balloon logic which state the caller has already
                     // shown, so the same state is not announced twice.
                     var balloon = TrayBalloon.Decide(view, Notice.Peek(), Arg("announced") ?? "");
-                    var node = System.Text.Json.JsonSerializer.SerializeToNode(view)!.AsObject();
-                    node["balloon"] = balloon is null ? null : System.Text.Json.JsonSerializer.SerializeToNode(balloon);
-                    Console.WriteLine(node.ToJsonString(new System.Text.Json.JsonSerializerOptions { WriteIndented = true }));
+                    var node = JsonSerializer.SerializeToNode(view)!.AsObject();
+                    node["balloon"] = balloon is null ? null : JsonSerializer.SerializeToNode(balloon);
+                    Console.WriteLine(node.ToJsonString(new JsonSerializerOptions { WriteIndented = true }));
                     return 0;
                 }
                 case "notify":
@@ -609,9 +609,9 @@ class Program
                     return await Settings.RunAsync(!args.Contains("--no-open"));
 
                 case "settings-view":
-                    Console.WriteLine(System.Text.Json.JsonSerializer.Serialize(
+                    Console.WriteLine(JsonSerializer.Serialize(
                         await Settings.ModelAsync(),
-                        new System.Text.Json.JsonSerializerOptions { WriteIndented = true, PropertyNamingPolicy = System.Text.Json.JsonNamingPolicy.CamelCase }));
+                        new JsonSerializerOptions { WriteIndented = true, PropertyNamingPolicy = JsonNamingPolicy.CamelCase }));
                     return 0;
 
                 case "tray":

@@ -26,29 +26,29 @@ public static class Purge
     public static Result Run(Config cfg)
     {
         var state = State.Load(cfg.Bucket);
-        var folder = System.IO.Path.GetFullPath(cfg.Folder);
-        if (!System.IO.Directory.Exists(folder)) return new Result(0, 0, 0, System.Array.Empty<string>());
+        var folder = Path.GetFullPath(cfg.Folder);
+        if (!Directory.Exists(folder)) return new Result(0, 0, 0, Array.Empty<string>());
 
         int deleted = 0, kept = 0; long freed = 0;
         var keptPaths = new List<string>();
-        foreach (var file in System.IO.Directory.EnumerateFiles(folder, "*", System.IO.SearchOption.AllDirectories))
+        foreach (var file in Directory.EnumerateFiles(folder, "*", SearchOption.AllDirectories))
         {
             // Record keys use '/' separators relative to the folder, so the path is rebuilt the
             // same way before lookup.
-            var rel = System.IO.Path.GetRelativePath(folder, file).Replace(System.IO.Path.DirectorySeparatorChar, '/');
+            var rel = Path.GetRelativePath(folder, file).Replace(Path.DirectorySeparatorChar, '/');
 
             // Keep it if it is not exactly what is in the drive: new here, edited since, or unknown.
             if (!state.Files.TryGetValue(rel, out var known)) { kept++; keptPaths.Add(rel); continue; }
             try
             {
-                var info = new System.IO.FileInfo(file);
+                var info = new FileInfo(file);
                 // Both size and the exact write-time ticks must match. A touch with no content
                 // change still keeps the file.
                 if (info.Length != known.Size || info.LastWriteTimeUtc.Ticks != known.LocalMTimeUtcTicks)
                 { kept++; keptPaths.Add(rel); continue; }
 
                 // Counted after the delete, so a file that could not be deleted frees nothing.
-                System.IO.File.Delete(file);
+                File.Delete(file);
                 freed += info.Length;
                 deleted++;
             }
@@ -56,12 +56,12 @@ public static class Purge
         }
 
         // Tidy up folders that are now empty, deepest first.
-        foreach (var dir in System.IO.Directory.EnumerateDirectories(folder, "*", System.IO.SearchOption.AllDirectories).OrderByDescending(d => d.Length))
+        foreach (var dir in Directory.EnumerateDirectories(folder, "*", SearchOption.AllDirectories).OrderByDescending(d => d.Length))
         {
             // Only folders with no entries are removed. Sorting by path length puts children
             // before parents, so a parent emptied by its child's removal goes too. Failures are
             // ignored.
-            try { if (!System.IO.Directory.EnumerateFileSystemEntries(dir).Any()) System.IO.Directory.Delete(dir); }
+            try { if (!Directory.EnumerateFileSystemEntries(dir).Any()) Directory.Delete(dir); }
             catch { }
         }
 

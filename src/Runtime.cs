@@ -41,7 +41,7 @@ internal static class Runtime
     /// Long-timeout client for file data, shorter one for console calls. Device mode uses the fixed
     /// access key and device token. Sign-in mode brokers credentials from the current session.
     /// </summary>
-    internal static async System.Threading.Tasks.Task<Built> Build(Config cfg)
+    internal static async Task<Built> Build(Config cfg)
     {
         var data = Api.Http(TimeSpan.FromMinutes(10));
         var control = Api.Http(TimeSpan.FromSeconds(60));
@@ -50,7 +50,7 @@ internal static class Runtime
         {
             StaticCredentials device = new(cfg.AccessKey, cfg.SecretKey, cfg.Region);
             return new Built(new S3(data, cfg.Wire, device), new Feed(control, cfg.Endpoint,
-                _ => System.Threading.Tasks.Task.FromResult<string?>(cfg.DeviceToken)), device);
+                _ => Task.FromResult<string?>(cfg.DeviceToken)), device);
         }
 
         // A configured authority is used as is. Otherwise the sign-in settings are fetched from
@@ -77,7 +77,7 @@ internal static class Runtime
     /// <summary>
     /// Tell the console which files could not be brought down because the drive is full.
     /// </summary>
-    internal static async System.Threading.Tasks.Task ReportBlockedAsync(Config cfg, Built b, Engine.Result r, System.Threading.CancellationToken ct)
+    internal static async Task ReportBlockedAsync(Config cfg, Built b, Engine.Result r, CancellationToken ct)
     {
         if (cfg.UsesDevice || b.Auth is null || b.Presigned) return; // quota is not visible in presigned mode
         var blocked = r.Notes.Where(n => n.Kind == Engine.NoteKind.Quota).Select(n => new { path = n.Path, note = n.Say }).ToList();
@@ -95,7 +95,7 @@ internal static class Runtime
         {
             var session = await b.Auth.CurrentAsync(ct);
             using var http = Api.Http(TimeSpan.FromSeconds(20));
-            var req = new System.Net.Http.HttpRequestMessage(System.Net.Http.HttpMethod.Post,
+            var req = new HttpRequestMessage(HttpMethod.Post,
                 cfg.Endpoint.TrimEnd('/') + "/api/outcrop/" + Uri.EscapeDataString(cfg.Bucket) + "/blocked")
             { Content = System.Net.Http.Json.JsonContent.Create(new { blocked }) };
             req.Headers.TryAddWithoutValidation("Authorization", "Bearer " + session.AccessToken);
@@ -115,7 +115,7 @@ internal static class Runtime
     /// what measures it. `null` in device mode — an access key cannot answer, and guessing
     /// would just print a zero forever.
     /// </summary>
-    internal static Func<System.Threading.CancellationToken, System.Threading.Tasks.Task<long?>>? RoomProbe(Config cfg, Built b)
+    internal static Func<CancellationToken, Task<long?>>? RoomProbe(Config cfg, Built b)
     {
         // Needs a signed-in session, because the size comes from the console, not the storage
         // keys.

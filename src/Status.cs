@@ -68,8 +68,8 @@ public sealed record Status(
         }
     }
 
-    private static string Path_ => System.IO.Path.Combine(Config.Dir, "status.json");
-    private static string PausedMarker => System.IO.Path.Combine(Config.Dir, "paused");
+    private static string Path_ => Path.Combine(Config.Dir, "status.json");
+    private static string PausedMarker => Path.Combine(Config.Dir, "paused");
 
     /// <summary>True when sync has been paused. A presence file rather than a config field: checking it costs one stat.</summary>
     public static bool IsPaused => File.Exists(PausedMarker);
